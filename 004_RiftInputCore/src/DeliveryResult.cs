@@ -1,0 +1,6 @@
+namespace RiftInput.Core;
+
+public sealed record DeliveryResult(
+    DeliveryStatus Status,
+    string Code,
+    string Message);
