@@ -6,6 +6,7 @@ public interface IAutoFillTarget
     Task<bool> OpenChatAsync(ChatTarget target,CancellationToken cancellationToken);
     Task<DeliveryResult> FillOnlyAsync(ChatTarget target,string text,CancellationToken cancellationToken);
 }
+public sealed record LicenseState;
 public interface ILicenseClient
 {
     LicenseState State{get;}
@@ -13,6 +14,7 @@ public interface ILicenseClient
     Task<LicenseState> RefreshAsync(bool force=false,CancellationToken cancellationToken=default);
     Task UnbindAsync(CancellationToken cancellationToken=default);
 }
+public sealed record SpeechResult;
 public interface ISpeechRecognizer:IAsyncDisposable
 {
     Task WarmupAsync(CancellationToken cancellationToken=default);

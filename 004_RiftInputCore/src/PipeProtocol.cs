@@ -3,9 +3,18 @@ using System.Text.Json;
 
 namespace RiftInput.Core;
 
+/// <summary>助手与语音进程之间的一帧；Audio 为请求的 PCM16 字节。</summary>
+public sealed record SpeechMessage(
+    string Id,
+    string Kind,
+    byte[]? Audio = null,
+    string? Text = null,
+    string? Error = null,
+    long? ElapsedMilliseconds = null);
+
 public static class PipeProtocol
 {
-    public static async Task WriteAsync(Stream stream, SpeechMessage message, CancellationToken token)
+    public static async Task WriteAsync(Stream stream, SpeechMessage message, CancellationToken token = default)
     {
         byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(message);
         if (bytes.Length > 1_000_000) throw new InvalidDataException("IPC frame too large");
@@ -16,7 +25,7 @@ public static class PipeProtocol
         await stream.FlushAsync(token);
     }
 
-    public static async Task<SpeechMessage> ReadAsync(Stream stream, CancellationToken token)
+    public static async Task<SpeechMessage> ReadAsync(Stream stream, CancellationToken token = default)
     {
         byte[] header = new byte[4];
         await stream.ReadExactlyAsync(header, token);
