@@ -4,6 +4,7 @@ using System.Text;
 namespace RiftInput.Tests;
 
 /// <summary>The net48 upgrade helper and startup launcher under Mono, beside the stand-in RiftInput.exe.</summary>
+[Collection("the upgrade helper looks for these processes by name")]
 public class DesktopProgramsTests
 {
     private static readonly string StandIn = Built.File("stubs/RiftInput", "net48", "RiftInput.exe");
@@ -60,9 +61,11 @@ public class DesktopProgramsTests
         string folder = Beside("002_part", "StartupLauncher.exe", withStandIn: true);
         Assert.Equal(0, Built.Exit(Built.Start("mono", Path.Combine(folder, "StartupLauncher.exe"))));
         string started = Path.Combine(folder, "started.txt");
-        for (int i = 0; i < 100 && !File.Exists(started); i++) Thread.Sleep(100);
-        Thread.Sleep(200);
-        Assert.Equal(["--background", folder], File.ReadAllLines(started));
+        string[] lines = [];
+        for (int i = 0; i < 100 && lines.Length < 2; i++, Thread.Sleep(100))
+            lines = File.Exists(started) ? File.ReadAllLines(started) : [];
+        Assert.Equal(["--background", folder], lines);
+        foreach (Process standIn in Process.GetProcessesByName("RiftInput")) Built.Exit(standIn);
     }
 
     [Fact]

@@ -4,6 +4,7 @@ using RiftInput.Core;
 namespace RiftInput.Tests;
 
 /// <summary>The worker as the assistant starts it, on the stand-in model in stubs/SenseVoiceModel.</summary>
+[Collection("the upgrade helper looks for these processes by name")]
 public class SpeechWorkerTests
 {
     private static readonly string Worker = Built.File("003_part", "net10.0", "RiftInput.SpeechWorker");
