@@ -19,7 +19,7 @@ public class DesktopProgramsTests
 
     private static (int, string) Prepare(params string[] args)
     {
-        string helper = Beside("001_part", "UpgradeHelper.exe");
+        string helper = Beside("UpgradeHelper", "UpgradeHelper.exe");
         int exit = Built.Exit(Built.Start("mono", [Path.Combine(helper, "UpgradeHelper.exe"), .. args]));
         string status = Path.Combine(helper, "upgrade-status.txt");
         return (exit, File.Exists(status) ? File.ReadAllText(status, Encoding.Unicode) : "");
@@ -58,7 +58,7 @@ public class DesktopProgramsTests
     [Fact]
     public void LauncherStartsTheAssistantInTheBackground()
     {
-        string folder = Beside("002_part", "StartupLauncher.exe", withStandIn: true);
+        string folder = Beside("StartupLauncher", "StartupLauncher.exe", withStandIn: true);
         Assert.Equal(0, Built.Exit(Built.Start("mono", Path.Combine(folder, "StartupLauncher.exe"))));
         string started = Path.Combine(folder, "started.txt");
         string[] lines = [];
@@ -71,7 +71,7 @@ public class DesktopProgramsTests
     [Fact]
     public void LauncherSaysTheInstallIsIncomplete()
     {
-        Process launcher = Built.Start("mono", Path.Combine(Beside("002_part", "StartupLauncher.exe"), "StartupLauncher.exe"));
+        Process launcher = Built.Start("mono", Path.Combine(Beside("StartupLauncher", "StartupLauncher.exe"), "StartupLauncher.exe"));
         string ok = Xdotool("search", "--sync", "--name", "^OK$").Split('\n')[0]; // needs DISPLAY, as under xvfb-run
         Assert.Contains("峡谷输入", Xdotool("search", "--name", ".", "getwindowname", "%@").Split('\n'));
         Xdotool("mousemove", "--window", ok, "5", "5", "click", "1");

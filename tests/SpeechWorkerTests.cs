@@ -7,7 +7,7 @@ namespace RiftInput.Tests;
 [Collection("the upgrade helper looks for these processes by name")]
 public class SpeechWorkerTests
 {
-    private static readonly string Worker = Built.File("003_part", "net10.0", "RiftInput.SpeechWorker");
+    private static readonly string Worker = Built.File("RiftInput.SpeechWorker", "net10.0", "RiftInput.SpeechWorker");
     private static readonly string Model = Path.Combine(Built.Root, "stubs", "SenseVoiceModel");
 
     private static byte[] Tone(double amplitude)
