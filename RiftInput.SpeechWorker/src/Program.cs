@@ -50,7 +50,7 @@ static async Task<int> RunAsync(string[] args)
         {
             // One second of silence at 16 kHz is decoded once so the first real request does not
             // pay the startup cost.
-            warmup.AcceptWaveform(16000, new float[16000]);
+            warmup.AcceptWaveform(AudioRules.SampleRate, new float[AudioRules.SampleRate]);
             recognizer.Decode(warmup);
             _ = warmup.Result.Text;
         }
@@ -83,7 +83,7 @@ static async Task<int> RunAsync(string[] args)
             if (Math.Sqrt(energy / samples.Length) > .001)
             {
                 using var stream = recognizer.CreateStream();
-                stream.AcceptWaveform(16000, samples);
+                stream.AcceptWaveform(AudioRules.SampleRate, samples);
                 recognizer.Decode(stream);
                 text = stream.Result.Text;
             }
