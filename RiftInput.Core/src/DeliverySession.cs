@@ -10,7 +10,7 @@ public sealed class DeliverySession
     public DeliverySession(ChatTarget target, TimeProvider? clock = null)
     {
         _clock = clock ?? TimeProvider.System;
-        _createdAt = (clock ?? TimeProvider.System).GetTimestamp();
+        _createdAt = _clock.GetTimestamp();
         Target = target;
     }
 
