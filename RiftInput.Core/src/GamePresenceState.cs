@@ -14,7 +14,7 @@ public sealed class GamePresenceState
             _visible = null;
             return false;
         }
-        // Sa fenêtre passée au premier plan ne doit pas annuler la prévisualisation.
+        // 助手自己的窗口切到前台时不应取消预览。
         if (assistantHasFocus) return false;
         if (foreground is null)
         {
